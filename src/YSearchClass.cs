@@ -95,7 +95,7 @@ namespace SearchEngine
                 return ret;
 
             StringBuilder strBuf = new StringBuilder();
-            strBuf.Append("https://search.example/api/google_cse.php");
+            strBuf.Append(Properties.Settings.Default.SearchUrl);
             strBuf.Append("?cprid=" + m_ProdactKey );
             strBuf.Append("&appid=" + m_strYahooAppID );
             if (strQuery != "")

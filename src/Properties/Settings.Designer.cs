@@ -8,5 +8,14 @@ namespace SearchEngine.Properties {
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         
         public static Settings Default => defaultInstance;
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://search.example/api/google_cse.php")]
+        public string SearchUrl {
+            get {
+                return ((string)(this["SearchUrl"]));
+            }
+        }
     }
 }
