@@ -48,7 +48,7 @@ namespace SearchEngine
                 // Opens in append mode with Shift_JIS encoding, creating the file if it is
                 // missing.
                 sw = new StreamWriter(logfilepath, true, System.Text.Encoding.GetEncoding("shift-jis"));
-                string strLogData = DateTime.Now.ToString("yyyy/MM/dd HH:mm:dd:ss") + "\t" + e.ToString() + "\r\n";
+                string strLogData = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "\t" + e.ToString() + "\r\n";
                 // The entry already ends in CRLF, so WriteLine leaves a blank line between
                 // entries.
                 sw.WriteLine(strLogData);
@@ -61,6 +61,7 @@ namespace SearchEngine
                 if (sw != null)
                     sw.Close();
                 mutex.ReleaseMutex();
+                mutex.Close();
             }
         }
 
@@ -92,7 +93,7 @@ namespace SearchEngine
                 string logfilepath = startPath + "Exception_" + DateTime.Today.ToString("yyyyMM") + ".log";
 
                 sw = new StreamWriter(logfilepath, true, System.Text.Encoding.GetEncoding("shift-jis"));
-                string strLogData = DateTime.Now.ToString("yyyy/MM/dd HH:mm:dd:ss") + "\t" + e.ToString() + "\t" + strMessage + "\r\n";
+                string strLogData = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "\t" + e.ToString() + "\t" + strMessage + "\r\n";
                 sw.WriteLine(strLogData);
             }
             catch
@@ -103,6 +104,7 @@ namespace SearchEngine
                 if (sw != null)
                     sw.Close();
                 mutex.ReleaseMutex();
+                mutex.Close();
             }
         }
 
@@ -136,7 +138,7 @@ namespace SearchEngine
                 string logfilepath = startPath + "Exception_" + DateTime.Today.ToString("yyyyMM") + ".log";
 
                 sw = new StreamWriter(logfilepath, true, System.Text.Encoding.GetEncoding("shift-jis"));
-                string strLogData = DateTime.Now.ToString("yyyy/MM/dd HH:mm:dd:ss") + "\t" + strMessage + "\r\n";
+                string strLogData = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "\t" + strMessage + "\r\n";
                 sw.WriteLine(strLogData);
             }
             catch
@@ -147,6 +149,7 @@ namespace SearchEngine
                 if (sw != null)
                     sw.Close();
                 mutex.ReleaseMutex();
+                mutex.Close();
             }
 
         }
@@ -183,7 +186,7 @@ namespace SearchEngine
                     File.Delete(logfilepath);
 
                 sw = new StreamWriter(logfilepath, true, System.Text.Encoding.GetEncoding("shift-jis"));
-                string strLogData = DateTime.Now.ToString("yyyy/MM/dd HH:mm:dd:ss") + "\t" + strMessage + "\r\n";
+                string strLogData = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "\t" + strMessage + "\r\n";
                 // Write rather than WriteLine keeps exactly one CRLF per entry.
                 sw.Write(strLogData);
             }
@@ -195,6 +198,7 @@ namespace SearchEngine
                 if (sw != null)
                     sw.Close();
                 mutex.ReleaseMutex();
+                mutex.Close();
             }
 
         }

@@ -107,7 +107,7 @@ namespace SearchEngine
             if (strLangID != "")
                 strBuf.Append("&language=" + strLangID);
             // An entry that parses as an absolute URI is reduced to its host, and any other entry
-            // is sent as written.
+            // is sent as written, escaped as a query value.
             if(site != null && site.Count() > 0)
             {
                 for(int i = 0; i < site.Count(); i++)
@@ -123,7 +123,7 @@ namespace SearchEngine
                         strHost = site[i].ToString();
                     }
                     if(strHost != "")
-                        strBuf.Append("&site=" + strHost );
+                        strBuf.Append("&site=" + Uri.EscapeDataString(strHost));
                     // The loop stops after the 30th entry, so any entries past that are not sent.
                     if(i + 1 >= 30)
                     {
@@ -179,6 +179,10 @@ namespace SearchEngine
                     // The error is traced here and then rethrown to the caller.
                     throw;
                 }
+                finally
+                {
+                    webClient.Dispose();
+                }
                 // An empty reply leaves the DataSet without tables, so the "Result" lookup below
                 // returns null and the method returns false.
                 if (strRes.Length > 0)
@@ -226,11 +230,11 @@ namespace SearchEngine
                 }
                 ret = true;
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 ret = false;
                 // The exception reaches the caller, so false is never returned on this path.
-                throw(ex);
+                throw;
             }
 
             return ret;
@@ -278,19 +282,19 @@ namespace SearchEngine
                     // such as a page that would pass position 1000.
                     if (!GetSearchDataTable(ref dtSearch, strQuery, iStart, iResult, strFormat, site, strLnagID, strUser, strPass))
                         break;
-                    // Paging stops when the table holds fewer rows than the size of the page just
-                    // requested.
-                    if (dtSearch.Rows.Count < iResult)
+                    // Paging stops when the table holds fewer rows than the positions requested so far,
+                    // that is when the page just requested came back short.
+                    if (dtSearch.Rows.Count < iStart - 1 + iResult)
                         break;
                 }
 
                 if(dtSearch.Rows.Count == 0)
                     return null;
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 dtSearch = null;
-                throw ex;
+                throw;
             }
 
             return dtSearch;
