@@ -247,11 +247,11 @@ namespace SearchEngine
         /// <param name="iResults">件数</param>
         /// <param name="strFormat">結果に含める文書形式</param>
         /// <param name="site">結果に含めるドメイン</param>
-        /// <param name="strLnagID">言語コード</param>
+        /// <param name="strLangID">言語コード</param>
         /// <param name="strUser">ユーザー名</param>
         /// <param name="strPass">パスワード</param>
         /// <returns>件数过多时、20件単位で複数回の検索を行います、結果をデータテーブルで返します。</returns>
-        public DataTable GetSearchDataTable(string strQuery, int iResults, string strFormat, string[] site, string strLnagID, string strUser, string strPass)
+        public DataTable GetSearchDataTable(string strQuery, int iResults, string strFormat, string[] site, string strLangID, string strUser, string strPass)
         {
             // Returns null for a non-positive count and also when no rows are found, never an
             // empty table.
@@ -280,7 +280,7 @@ namespace SearchEngine
                         iResult = iRemain;
                     // Paging stops at the first request the inner call rejects or fails to parse,
                     // such as a page that would pass position 1000.
-                    if (!GetSearchDataTable(ref dtSearch, strQuery, iStart, iResult, strFormat, site, strLnagID, strUser, strPass))
+                    if (!GetSearchDataTable(ref dtSearch, strQuery, iStart, iResult, strFormat, site, strLangID, strUser, strPass))
                         break;
                     // Paging stops when the table holds fewer rows than the positions requested so far,
                     // that is when the page just requested came back short.
