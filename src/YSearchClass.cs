@@ -69,7 +69,7 @@ namespace SearchEngine
         /// <param name="dtSearch">対象のデータテーブル</param>
         /// <param name="strQuery">検索キーワード</param>
         /// <param name="iStart">先頭位置番号</param>
-        /// <param name="iResults">起票件数</param>
+        /// <param name="iResults">取得件数</param>
         /// <param name="strFormat">結果に含める文書形式</param>
         /// <param name="site">結果に含めるドメイン</param>
         /// <param name="strLangID">言語コード</param>
@@ -250,7 +250,7 @@ namespace SearchEngine
         /// <param name="strLangID">言語コード</param>
         /// <param name="strUser">ユーザー名</param>
         /// <param name="strPass">パスワード</param>
-        /// <returns>件数过多时、20件単位で複数回の検索を行います、結果をデータテーブルで返します。</returns>
+        /// <returns>件数が多い場合は20件単位で複数回の検索を行い、結果をデータテーブルで返します。</returns>
         public DataTable GetSearchDataTable(string strQuery, int iResults, string strFormat, string[] site, string strLangID, string strUser, string strPass)
         {
             // Returns null for a non-positive count and also when no rows are found, never an
